@@ -319,6 +319,8 @@ namespace log4net.Extension
             LoggingEvent forcedEvent = new LoggingEvent(new LoggingEventData
             {
                 Level = level,
+                LoggerName = logger.Logger.Name,
+                TimeStampUtc = DateTime.UtcNow,
                 Message = msg.ToString()
             });
             // This passes the event straight to Logger.Log without an IsEnabledFor check for the

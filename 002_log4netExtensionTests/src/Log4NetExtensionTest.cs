@@ -472,7 +472,43 @@ namespace log4net.Extension.Tests
             const string entry = "xx";
             AssertLogEntry(entry, Level.Info.DisplayName);
         }
+
+        [Test]
+        public void CustomParamActionThrows()
+        {
+            // A failing parameter action lets the exception out of LogEntry and of Dispose, and
+            // both still log the partial line.
+            LoggerExtension.MsgParametersAction = (builder, level, parameterArray1) => { throw new System.ApplicationException("test"); };
+            try
+            {
+                var logger = MakeLogger();
+                Assert.Throws<System.ApplicationException>(() => LoggerExtension.LogEntry(logger, Level.Info, new object[] { "xx" }, "xx"));
+                AssertLogEntry(LoggerExtension.EntryPrefix + "xx", Level.Info.DisplayName);
+
+                logger = MakeLogger();
+                var exitLogger = LoggerExtension.LogExit(logger, Level.Info, new object[] { "xx" }, "xx");
+                Assert.Throws<System.ApplicationException>(() => exitLogger.Dispose());
+                AssertLogEntry(LoggerExtension.ExitPrefix + "xx", Level.Info.DisplayName);
+            }
+            finally
+            {
+                LoggerExtension.MsgParametersAction = LoggerExtension.MakeParameterString;
+            }
+        }
         #endregion LogExit
+
+        [Test]
+        public void EventCarriesLoggerNameAndTime()
+        {
+            var logger = MakeLogger();
+
+            LoggerExtension.DebugEntry(logger, "xx");
+
+            var log = Appender.GetEvents();
+            Assert.AreEqual(1, log.Length);
+            Assert.AreEqual(logger.Logger.Name, log[0].LoggerName);
+            Assert.That(log[0].TimeStampUtc, Is.EqualTo(System.DateTime.UtcNow).Within(System.TimeSpan.FromMinutes(1)));
+        }
 
         #region Assert
 

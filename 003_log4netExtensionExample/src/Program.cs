@@ -17,7 +17,7 @@ namespace log4net.Extension.Example
         /// </summary>
         public static void Main()
         {
-            var appender = new ConsoleAppender { Layout = new PatternLayout("%-5level %logger - %message%newline") };
+            var appender = new ConsoleAppender { Layout = new PatternLayout("%date %-5level %logger - %message%newline") };
             appender.ActivateOptions();
             BasicConfigurator.Configure(LogManager.GetRepository(typeof(Program).Assembly), appender);
 
