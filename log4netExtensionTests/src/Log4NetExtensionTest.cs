@@ -26,8 +26,8 @@ namespace log4net.Extension.Tests
 
             // The "%m%n" pattern keeps the layout trivial; the asserts compare RenderedMessage,
             // which excludes the newline anyway.
-            var ayout = new PatternLayout { ConversionPattern = "%m%n" };
-            Appender.Layout = ayout;
+            var layout = new PatternLayout { ConversionPattern = "%m%n" };
+            Appender.Layout = layout;
             Appender.ActivateOptions();
             // Marking the repository configured stops log4net treating it as unconfigured and
             // dropping events.
@@ -220,7 +220,7 @@ namespace log4net.Extension.Tests
         {
             var logger = MakeLogger();
 
-            LoggerExtension.DebugEntry(logger, (string)null);
+            LoggerExtension.DebugEntry(logger, null);
 
             // A null name adds nothing, so the message is the bare prefix.
             var entry = LoggerExtension.EntryPrefix;
@@ -282,7 +282,7 @@ namespace log4net.Extension.Tests
         {
             var logger = MakeLogger();
 
-            using (LoggerExtension.DebugExit(logger, (string)null))
+            using (LoggerExtension.DebugExit(logger, null))
             {
             }
             // A null name gives just the exit prefix as the message.
@@ -377,7 +377,7 @@ namespace log4net.Extension.Tests
 
             // The parameter action fully controls the suffix; the real parameter "xx" never
             // appears, only the appended " test".
-            LoggerExtension.MsgParametersAction = (builder, level, arg3) => { builder.Append(" "); builder.Append("test"); };
+            LoggerExtension.MsgParametersAction = (builder, level, parameters) => { builder.Append(" "); builder.Append("test"); };
             LoggerExtension.LogEntry(logger, Level.Info, parameterArray, "LogEntryWithCustomParam");
             // Restores the default parameter formatter for later tests.
             LoggerExtension.MsgParametersAction = LoggerExtension.MakeParameterString;
@@ -441,7 +441,7 @@ namespace log4net.Extension.Tests
 
             // Set before the using block because the exit message, and so the parameter action,
             // runs at disposal.
-            LoggerExtension.MsgParametersAction = (builder, level, parameterArray1) => { builder.Append(" "); builder.Append("test"); };
+            LoggerExtension.MsgParametersAction = (builder, level, parameters) => { builder.Append(" "); builder.Append("test"); };
             using (LoggerExtension.LogExit(logger, Level.Info, parameterArray, "LogExitWithCustomParam"))
             {
             }
@@ -478,7 +478,7 @@ namespace log4net.Extension.Tests
         {
             // A failing parameter action lets the exception out of LogEntry and of Dispose, and
             // both still log the partial line.
-            LoggerExtension.MsgParametersAction = (builder, level, parameterArray1) => { throw new System.ApplicationException("test"); };
+            LoggerExtension.MsgParametersAction = (builder, level, parameters) => { throw new System.ApplicationException("test"); };
             try
             {
                 var logger = MakeLogger();
