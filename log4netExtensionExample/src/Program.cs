@@ -6,7 +6,7 @@ using log4net.Layout;
 namespace log4net.Extension.Example
 {
     /// <summary>
-    /// Short example program that calls each job of the library once and logs to the console.
+    /// Short example program that calls each extension method of the library once and logs to the console.
     /// </summary>
     public class Program
     {
